@@ -141,6 +141,7 @@ function link(t){for(var i=0;i<docs.length;i++){var rows=docs[i].querySelectorAl
         }
         internal sealed class AddressPage { public int Page{get;set;} public int First{get;set;} public int Last{get;set;} public int Total{get;set;} public System.Collections.Generic.List<string> Names{get;set;} }
     }
+    internal interface IKyoceraBrowser { void Open(string address); string Evaluate(string script); }
     internal sealed class KyoceraBrowser : IDisposable, IKyoceraBrowser {
         private readonly System.Web.Script.Serialization.JavaScriptSerializer json=new System.Web.Script.Serialization.JavaScriptSerializer{MaxJsonLength=4000000};
         private System.Net.WebSockets.ClientWebSocket socket;

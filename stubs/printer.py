@@ -1,14 +1,15 @@
 #!/usr/bin/env python3
 # Stand-in for the web address book of a Kyocera ECOSYS M6630cidn printer, a device that is not here.
 # Start: python3 stubs/printer.py ADDRESS [COUNT]. Serves on ADDRESS, port 80, and keeps the address
-# book in memory, starting with COUNT entries; a posted form is saved under its number.
+# book in memory, starting with COUNT entries; a posted form is saved under its number. The lists that
+# the menu and a post answer with carry arg3, which the list that GoPage loads leaves empty.
 import html, sys, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 FIELDS = ["arg07_Name", "arg25_furi", "arg08_Email", "arg09_SMBAddress", "arg38", "arg10_SMBPathName", "arg11_SMBLoginName", "SMBPassword", "arg13_FTPAddress", "arg17_FAXNumber"]
 book = {n: {"arg07_Name": "주소%d" % n, "arg25_furi": "Juso %d" % n} for n in range(1, int(sys.argv[2]) + 1 if len(sys.argv) > 2 else 1)}
 TOP = """<body><h1>ECOSYS M6630cidn</h1><a href="#" onclick="document.getElementById('sub').hidden=false;return false">주소장</a>
-<div id="sub" hidden><a href="/list?arg1=1&arg2=0&arg3=" target="main">본체 주소장</a></div><iframe name="main" width="900" height="600"></iframe>"""
+<div id="sub" hidden><a href="/list?arg1=1&arg2=0&arg3=1" target="main">본체 주소장</a></div><iframe name="main" width="900" height="600"></iframe>"""
 
 def listing(page):
     numbers = sorted(book)[(page - 1) * 10:page * 10]
@@ -22,7 +23,7 @@ def entry(number):
     if number == 0:
         number = next(n for n in range(1, 251) if n not in book)
     inputs = "".join('<p>%s <input name="%s" type="%s" value="%s"></p>' % (f, f, "password" if f == "SMBPassword" else "text", html.escape(values.get(f, ""), True)) for f in FIELDS)
-    return '<form method="post" action="/list?arg1=1&arg2=0&arg3="><input name="arg06_sID" value="%d">%s<input type="submit" name="submit001" value="OK"></form>' % (number, inputs)
+    return '<form method="post" action="/list?arg1=1&arg2=0&arg3=1"><input name="arg06_sID" value="%d">%s<input type="submit" name="submit001" value="OK"></form>' % (number, inputs)
 
 class Printer(BaseHTTPRequestHandler):
     def do_GET(self):

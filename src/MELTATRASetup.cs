@@ -198,7 +198,7 @@ function link(t){for(var i=0;i<docs.length;i++){var rows=docs[i].querySelectorAl
         }
         public void Dispose(){
             if(socket!=null){try{Call("Browser.close",new{});}catch{}socket.Dispose();socket=null;}
-            if(browser!=null){try{browser.WaitForExit(3000);}catch{}browser.Dispose();}
+            if(browser!=null){try{if(!browser.WaitForExit(3000)){browser.Kill();browser.WaitForExit(3000);}}catch{}browser.Dispose();}
             // Only folders under the temp path with this prefix are deleted.
             if(profile!=null&&profile.StartsWith(System.IO.Path.Combine(System.IO.Path.GetTempPath(),"MELTATRA-AddressBook-"),StringComparison.OrdinalIgnoreCase)){try{System.IO.Directory.Delete(profile,true);}catch{}}
         }

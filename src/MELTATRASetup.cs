@@ -174,8 +174,8 @@ function link(t){for(var i=0;i<docs.length;i++){var rows=docs[i].querySelectorAl
                 socket.SendAsync(new ArraySegment<byte>(request),System.Net.WebSockets.WebSocketMessageType.Text,true,timeout.Token).GetAwaiter().GetResult();
                 while(true){
                     string text;using(var memory=new System.IO.MemoryStream()){var buffer=new byte[65536];System.Net.WebSockets.WebSocketReceiveResult result;
-                        // The 4,000,000-byte cap matches MaxJsonLength on the serializer.
-                        do{result=socket.ReceiveAsync(new ArraySegment<byte>(buffer),timeout.Token).GetAwaiter().GetResult();if(result.MessageType==System.Net.WebSockets.WebSocketMessageType.Close)throw new System.IO.IOException("브라우저가 닫혔습니다.");memory.Write(buffer,0,result.Count);if(memory.Length>4000000)throw new System.IO.IOException("응답이 너무 큽니다.");}while(!result.EndOfMessage);
+                        // The byte cap is the serializer's MaxJsonLength.
+                        do{result=socket.ReceiveAsync(new ArraySegment<byte>(buffer),timeout.Token).GetAwaiter().GetResult();if(result.MessageType==System.Net.WebSockets.WebSocketMessageType.Close)throw new System.IO.IOException("브라우저가 닫혔습니다.");memory.Write(buffer,0,result.Count);if(memory.Length>json.MaxJsonLength)throw new System.IO.IOException("응답이 너무 큽니다.");}while(!result.EndOfMessage);
                         text=System.Text.Encoding.UTF8.GetString(memory.ToArray());}
                     var response=(Dictionary<string,object>)json.DeserializeObject(text);
                     // Alerts are accepted and their text is kept in LastAlert. Any other dialog is

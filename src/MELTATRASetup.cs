@@ -143,7 +143,7 @@ function link(t){for(var i=0;i<docs.length;i++){var rows=docs[i].querySelectorAl
     }
     internal interface IKyoceraBrowser { void Open(string address); string Evaluate(string script); }
     internal sealed class KyoceraBrowser : IDisposable, IKyoceraBrowser {
-        private readonly System.Web.Script.Serialization.JavaScriptSerializer json=new System.Web.Script.Serialization.JavaScriptSerializer{MaxJsonLength=4000000};
+        private readonly System.Web.Script.Serialization.JavaScriptSerializer serializer=new System.Web.Script.Serialization.JavaScriptSerializer{MaxJsonLength=4000000};
         private System.Net.WebSockets.ClientWebSocket socket;
         private System.Diagnostics.Process browser;
         private string profile;
@@ -162,26 +162,26 @@ function link(t){for(var i=0;i<docs.length;i++){var rows=docs[i].querySelectorAl
             var startInfo=new System.Diagnostics.ProcessStartInfo(EdgePath(),"--headless=new --disable-gpu --remote-debugging-address=127.0.0.1 --remote-debugging-port="+port+" --user-data-dir=\""+profile+"\" --no-first-run --no-default-browser-check --disable-sync --disable-features=PasswordManagerOnboarding about:blank"){UseShellExecute=false,CreateNoWindow=true,WindowStyle=System.Diagnostics.ProcessWindowStyle.Hidden};
             // Polls /json/list up to 100 × 150 ms for a page target. WebException is expected
             // while Edge is still starting.
-            browser=System.Diagnostics.Process.Start(startInfo);string websocket=null;for(int i=0;i<100&&websocket==null;i++){System.Threading.Thread.Sleep(150);try{var rq=System.Net.WebRequest.Create("http://127.0.0.1:"+port+"/json/list");rq.Proxy=null;rq.Timeout=1000;using(var rs=rq.GetResponse())using(var r=new System.IO.StreamReader(rs.GetResponseStream()))foreach(object item in (object[])json.DeserializeObject(r.ReadToEnd())){var value=(Dictionary<string,object>)item;if((string)value["type"]=="page"&&value.ContainsKey("webSocketDebuggerUrl")){websocket=(string)value["webSocketDebuggerUrl"];break;}}}catch(System.Net.WebException){}}
+            browser=System.Diagnostics.Process.Start(startInfo);string websocket=null;for(int i=0;i<100&&websocket==null;i++){System.Threading.Thread.Sleep(150);try{var rq=System.Net.WebRequest.Create("http://127.0.0.1:"+port+"/json/list");rq.Proxy=null;rq.Timeout=1000;using(var rs=rq.GetResponse())using(var r=new System.IO.StreamReader(rs.GetResponseStream()))foreach(object item in (object[])serializer.DeserializeObject(r.ReadToEnd())){var value=(Dictionary<string,object>)item;if((string)value["type"]=="page"&&value.ContainsKey("webSocketDebuggerUrl")){websocket=(string)value["webSocketDebuggerUrl"];break;}}}catch(System.Net.WebException){}}
             if(websocket==null)throw new System.InvalidOperationException("전용 Edge 창에 연결할 수 없습니다. 보안 정책 또는 Edge 설치 상태를 확인해 주세요.");
             socket=new System.Net.WebSockets.ClientWebSocket();socket.Options.Proxy=null;using(var timeout=new System.Threading.CancellationTokenSource(10000))socket.ConnectAsync(new Uri(websocket),timeout.Token).GetAwaiter().GetResult();
             Call("Page.enable",new Dictionary<string,object>());Navigate(address);
         }
         private Dictionary<string,object> Call(string method,object parameters){
-            int id=++commandId;byte[] request=System.Text.Encoding.UTF8.GetBytes(json.Serialize(new{id=id,method=method,@params=parameters}));
+            int id=++commandId;byte[] request=System.Text.Encoding.UTF8.GetBytes(serializer.Serialize(new{id=id,method=method,@params=parameters}));
             // One 20 s budget covers the send and every receive until the matching reply arrives.
             using(var timeout=new System.Threading.CancellationTokenSource(20000)){
                 socket.SendAsync(new ArraySegment<byte>(request),System.Net.WebSockets.WebSocketMessageType.Text,true,timeout.Token).GetAwaiter().GetResult();
                 while(true){
                     string text;using(var memory=new System.IO.MemoryStream()){var buffer=new byte[65536];System.Net.WebSockets.WebSocketReceiveResult result;
                         // The byte cap is the serializer's MaxJsonLength.
-                        do{result=socket.ReceiveAsync(new ArraySegment<byte>(buffer),timeout.Token).GetAwaiter().GetResult();if(result.MessageType==System.Net.WebSockets.WebSocketMessageType.Close)throw new System.IO.IOException("브라우저가 닫혔습니다.");memory.Write(buffer,0,result.Count);if(memory.Length>json.MaxJsonLength)throw new System.IO.IOException("응답이 너무 큽니다.");}while(!result.EndOfMessage);
+                        do{result=socket.ReceiveAsync(new ArraySegment<byte>(buffer),timeout.Token).GetAwaiter().GetResult();if(result.MessageType==System.Net.WebSockets.WebSocketMessageType.Close)throw new System.IO.IOException("브라우저가 닫혔습니다.");memory.Write(buffer,0,result.Count);if(memory.Length>serializer.MaxJsonLength)throw new System.IO.IOException("응답이 너무 큽니다.");}while(!result.EndOfMessage);
                         text=System.Text.Encoding.UTF8.GetString(memory.ToArray());}
-                    var response=(Dictionary<string,object>)json.DeserializeObject(text);
+                    var response=(Dictionary<string,object>)serializer.DeserializeObject(text);
                     // Alerts are accepted and their text is kept in LastAlert. Any other dialog is
                     // dismissed and stops the run. The answer takes its own id, so its reply is
                     // skipped below.
-                    if(response.ContainsKey("method")&&Convert.ToString(response["method"])=="Page.javascriptDialogOpening"){var dialog=(Dictionary<string,object>)response["params"];bool accepted=Convert.ToString(dialog["type"])=="alert";LastAlert=Convert.ToString(dialog["message"]);byte[] answer=System.Text.Encoding.UTF8.GetBytes(json.Serialize(new{id=++commandId,method="Page.handleJavaScriptDialog",@params=new{accept=accepted}}));socket.SendAsync(new ArraySegment<byte>(answer),System.Net.WebSockets.WebSocketMessageType.Text,true,timeout.Token).GetAwaiter().GetResult();if(!accepted)throw new System.InvalidOperationException("복합기가 추가 확인을 요청했어요. 웹 주소장을 직접 확인해 주세요.");continue;}
+                    if(response.ContainsKey("method")&&Convert.ToString(response["method"])=="Page.javascriptDialogOpening"){var dialog=(Dictionary<string,object>)response["params"];bool accepted=Convert.ToString(dialog["type"])=="alert";LastAlert=Convert.ToString(dialog["message"]);byte[] answer=System.Text.Encoding.UTF8.GetBytes(serializer.Serialize(new{id=++commandId,method="Page.handleJavaScriptDialog",@params=new{accept=accepted}}));socket.SendAsync(new ArraySegment<byte>(answer),System.Net.WebSockets.WebSocketMessageType.Text,true,timeout.Token).GetAwaiter().GetResult();if(!accepted)throw new System.InvalidOperationException("복합기가 추가 확인을 요청했어요. 웹 주소장을 직접 확인해 주세요.");continue;}
                     // Events and replies to other commands are ignored.
                     if(!response.ContainsKey("id")||Convert.ToInt32(response["id"])!=id)continue;
                     if(response.ContainsKey("error"))throw new System.InvalidOperationException("브라우저 명령이 실패했습니다. 페이지가 이동 중이거나 예상한 화면과 다릅니다.");
